@@ -1,0 +1,51 @@
+using System;
+using System.ServiceModel;
+using CloudStairsGatewayClient.Domain.GatewayWorker;
+
+namespace CloudStairsGateway.Domain.Wcf.GatewayMasterSide
+{
+    /// <summary>
+    /// Channel to the main process. Using MasterServices before Start throws
+    /// InvalidOperationException.
+    /// </summary>
+    public class GatewayMasterSideServicesClient : IDisposable
+    {
+        private readonly Func<ChannelFactory<IGatewayMasterSideServices>> _openChannel;
+        private Func<IGatewayMasterSideServices> _masterServices = () => throw new InvalidOperationException();
+        private Action _dispose = () => { };
+
+        public GatewayMasterSideServicesClient(Settings id, AddressService addressService, IBindingFactory bindingFactory)
+        {
+            var binding = bindingFactory.BuildBinding();
+            
+            _openChannel = () => new ChannelFactory<IGatewayMasterSideServices>(binding, addressService.BuildEndpointAddress(id.Identifier, AddressType.HostedInMaster));
+        }
+
+        public IGatewayMasterSideServices MasterServices
+        {
+            get { return _masterServices(); }
+        }
+
+        public void Start()
+        {
+            // One channel is shared by all calls: startup, the heartbeat timer and message
+            // forwarding.
+            var channel = _openChannel().CreateChannel();
+            _masterServices = () => channel;
+            _dispose = () =>
+            {
+                var c = (ICommunicationObject) channel;
+                // Abort when faulted, because Close would throw.
+                if (c.State == CommunicationState.Faulted)
+                    c.Abort();
+                else
+                    c.Close();
+            };
+        }
+
+        public void Dispose()
+        {
+            _dispose();
+        }
+    }
+}
