@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using CloudStairsGateway.Domain.Wcf;
 using CloudStairsGateway.Domain.Wcf.GatewayMasterSide;
@@ -13,7 +14,7 @@ namespace CloudStairsGateway.Domain
     {
         private readonly IGatewayWorkerSideServicesHost _workerSideServiceHost;
         private readonly GatewayMasterSideServicesClient _masterSideServicesClient;
-        private readonly GatewayIncommingMessageProcessor _incommingMessageProcessor;
+        private readonly Lazy<GatewayIncommingMessageProcessor> _incommingMessageProcessor;
         private readonly MasterHeartbeat _masterHeartbeat;
         private readonly RootBuilder.ConnectionDataStore _connectionDataStore;
 
@@ -22,7 +23,7 @@ namespace CloudStairsGateway.Domain
 
         public GatewayWorker(IGatewayWorkerSideServicesHost workerSideServiceHost,
             GatewayMasterSideServicesClient masterSideServicesClient,
-            GatewayIncommingMessageProcessor incommingMessageProcessor,
+            Lazy<GatewayIncommingMessageProcessor> incommingMessageProcessor,
             MasterHeartbeat masterHeartbeat, RootBuilder.ConnectionDataStore connectionDataStore)
         {
             _workerSideServiceHost = workerSideServiceHost;
@@ -43,8 +44,10 @@ namespace CloudStairsGateway.Domain
                 _masterSideServicesClient.Start();
                 
                 // Must come before the host opens. The messaging client factory reads this store
-                // when it is first resolved.
+                // when it is first resolved, which creating the processor does.
                 _connectionDataStore.Data = _masterSideServicesClient.MasterServices.GetConnectionData();
+                // Created before the host opens, so received messages are forwarded from the start.
+                _ = _incommingMessageProcessor.Value;
                 _workerSideServiceHost.Start();
                 // The heartbeat starts only after the first call has succeeded, so a main process
                 // that is missing fails startup with -1 instead.

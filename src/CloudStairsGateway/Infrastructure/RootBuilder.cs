@@ -32,8 +32,8 @@ namespace CloudStairsGateway.Infrastructure
             var connectionDataStore = new ConnectionDataStore();
             builder.RegisterInstance(connectionDataStore);
 
-            // The processor is never resolved by name. It exists only when GatewayWorker depends
-            // on it, and it subscribes to the client in its constructor.
+            // The processor is never resolved by name. GatewayWorker creates it lazily, once the
+            // connection data is stored, and it subscribes to the client in its constructor.
             builder.RegisterType<GatewayIncommingMessageProcessor>().AsSelf().SingleInstance();
 
             builder
