@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using CloudStairsGateway.ApplicationServices;
 using Xunit;
 
@@ -19,6 +21,22 @@ namespace CloudStairsGateway.Tests
 
             var e = Assert.ThrowsAny<Exception>(() => Run("notaguid"));
             Assert.IsType<FormatException>(e.GetBaseException());
+        }
+
+        [Fact]
+        public void Worker_without_main_process_exits_with_255_at_once()
+        {
+            var worker = Process.Start(new ProcessStartInfo("mono",
+                $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CloudStairsGateway.exe")}\" {Guid.NewGuid()}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            var output = worker.StandardOutput.ReadToEnd();
+
+            Assert.True(worker.WaitForExit(5000));
+            Assert.Equal(255, worker.ExitCode);
+            Assert.Contains("EndpointNotFoundException", output);
         }
     }
 }
