@@ -132,15 +132,11 @@ namespace System.ServiceModel
 
             public override IChannelFactory<TChannel> BuildChannelFactory<TChannel>(BindingContext context)
             {
-                if (!CanBuildChannelFactory<TChannel>(context))
-                    throw new ArgumentException($"Channel type {typeof(TChannel).Name} is not supported.");
                 return (IChannelFactory<TChannel>) new PipeChannelFactory(new Framing(this, context), context.Binding);
             }
 
             public override IChannelListener<TChannel> BuildChannelListener<TChannel>(BindingContext context)
             {
-                if (!CanBuildChannelListener<TChannel>(context))
-                    throw new ArgumentException($"Channel type {typeof(TChannel).Name} is not supported.");
                 var uri = new Uri(context.ListenUriBaseAddress, context.ListenUriRelativeAddress ?? "");
                 return (IChannelListener<TChannel>) new PipeChannelListener(new Framing(this, context), context.Binding, uri);
             }
@@ -156,8 +152,7 @@ namespace System.ServiceModel
 
             public Framing(PipeTransportBindingElement transport, BindingContext context)
             {
-                var encoding = context.Binding.Elements.Find<MessageEncodingBindingElement>()
-                               ?? new BinaryMessageEncodingBindingElement();
+                var encoding = context.Binding.Elements.Find<MessageEncodingBindingElement>();
                 _encoder = encoding.CreateMessageEncoderFactory().Encoder;
                 _maxSize = Math.Min(transport.MaxReceivedMessageSize, transport.MaxBufferSize);
             }
