@@ -56,7 +56,8 @@ namespace GatewayMaster
             {
                 UseShellExecute = false
             });
-            if (!SpinWait.SpinUntil(() => _ready.IsSet || Worker.HasExited, timeout) || !_ready.IsSet)
+            SpinWait.SpinUntil(() => _ready.IsSet || Worker.HasExited, timeout);
+            if (!_ready.IsSet)
                 throw new TimeoutException("The worker did not announce that it is ready.");
             _client.Start();
         }
