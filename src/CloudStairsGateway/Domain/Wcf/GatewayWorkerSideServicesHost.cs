@@ -50,7 +50,16 @@ namespace CloudStairsGateway.Domain.Wcf
                 return;
             }
             
-            _serviceHost.Close();
+            try
+            {
+                _serviceHost.Close();
+            }
+            catch
+            {
+                // A Close that times out or faults leaves the host open: Abort releases it.
+                _serviceHost.Abort();
+                throw;
+            }
         }
     }
 }
