@@ -27,7 +27,8 @@ namespace CloudStairsGateway.Domain.Wcf
 
         public void Start()
         {
-            var channel = _openChannel().CreateChannel();
+            var factory = _openChannel();
+            var channel = factory.CreateChannel();
 
             var c = (IContextChannel) channel;
             Trace.TraceInformation($"old timeout: {c.OperationTimeout}");
@@ -44,6 +45,7 @@ namespace CloudStairsGateway.Domain.Wcf
                     cc.Abort();
                 else
                     cc.Close();
+                factory.Close();
             };
         }
 

@@ -30,7 +30,8 @@ namespace CloudStairsGateway.Domain.Wcf.GatewayMasterSide
         {
             // One channel is shared by all calls: startup, the heartbeat timer and message
             // forwarding.
-            var channel = _openChannel().CreateChannel();
+            var factory = _openChannel();
+            var channel = factory.CreateChannel();
             _masterServices = () => channel;
             _dispose = () =>
             {
@@ -40,6 +41,7 @@ namespace CloudStairsGateway.Domain.Wcf.GatewayMasterSide
                     c.Abort();
                 else
                     c.Close();
+                factory.Close();
             };
         }
 
