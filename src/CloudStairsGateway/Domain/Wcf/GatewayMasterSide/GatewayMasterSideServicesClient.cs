@@ -14,11 +14,11 @@ namespace CloudStairsGateway.Domain.Wcf.GatewayMasterSide
         private Func<IGatewayMasterSideServices> _masterServices = () => throw new InvalidOperationException();
         private Action _dispose = () => { };
 
-        public GatewayMasterSideServicesClient(Settings id, AddressService addressService, IBindingFactory bindingFactory)
+        public GatewayMasterSideServicesClient(Settings settings, AddressService addressService, IBindingFactory bindingFactory)
         {
             var binding = bindingFactory.BuildBinding();
             
-            _openChannel = () => new ChannelFactory<IGatewayMasterSideServices>(binding, addressService.BuildEndpointAddress(id.Identifier, AddressType.HostedInMaster));
+            _openChannel = () => new ChannelFactory<IGatewayMasterSideServices>(binding, addressService.BuildEndpointAddress(settings.Identifier, AddressType.HostedInMaster));
         }
 
         public IGatewayMasterSideServices MasterServices

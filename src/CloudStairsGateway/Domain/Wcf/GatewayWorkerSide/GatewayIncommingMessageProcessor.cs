@@ -10,13 +10,13 @@ namespace CloudStairsGateway.Domain.Wcf.GatewayWorkerSide
     public class GatewayIncommingMessageProcessor
     {
         public GatewayIncommingMessageProcessor(IMessagingClient client,
-            GatewayMasterSideServicesClient workerSideServices)
+            GatewayMasterSideServicesClient masterSideServicesClient)
         {
             client.OnMessagingMsgPublishReceived += m =>
             {
                 var data = new ReceivedMessageData(m.Address, m.Message);
                 // An exception here propagates into the messaging client's event raise.
-                workerSideServices.MasterServices.NotifyReceivedMessage(data);
+                masterSideServicesClient.MasterServices.NotifyReceivedMessage(data);
             };
         }
     }
