@@ -12,12 +12,11 @@ namespace CloudStairsGateway.Domain.Wcf
         public GatewayWorkerSideServicesHost(Settings settings, IBindingFactory bindingFactory, AddressService addressService, GatewayWorkerSideServices gatewayWorkerSideServices)
         {
             var binding = bindingFactory.BuildBinding();
-            var implementation = gatewayWorkerSideServices;
 
             gatewayWorkerSideServices.OnShutdownRequested +=
                 (sender, e) => OnShutdownRequested?.Invoke(sender, e);
 
-            _serviceHost = new ServiceHost(implementation,
+            _serviceHost = new ServiceHost(gatewayWorkerSideServices,
                 addressService.BuildUriAddress(settings.Identifier, AddressType.HostedInWorker));
 
             _serviceHost
