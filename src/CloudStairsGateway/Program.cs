@@ -27,9 +27,9 @@ namespace CloudStairsGateway
             {
                 // The factory runs once per container, after GetConnectionData has filled the
                 // store, so Data.Host is set when it is read.
-                service.Run(args, _ =>
+                service.Run(args, connectionDataStore =>
                 {
-                    return new FakeMessegingClient(_.Data.Host);
+                    return new FakeMessegingClient(connectionDataStore.Data.Host);
                 });
             }
             catch (Exception e)
